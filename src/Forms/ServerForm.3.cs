@@ -134,20 +134,58 @@ namespace ShortcutToolkit.Forms
             return list;
         }
 
-        private void OnServerFormKeyDown(object sender, KeyEventArgs e) { throw new NotImplementedException(); }
-        private void SetStartupPassword() { throw new NotImplementedException(); }
-        private void CopyText(string text, bool sensitive = false) { throw new NotImplementedException(); }
-        private string SelHost() { throw new NotImplementedException(); }
-        private void CopyFullLoginInfo() { throw new NotImplementedException(); }
-        private void CopyCommand(string kind) { throw new NotImplementedException(); }
-        private void DeleteEntry() { throw new NotImplementedException(); }
-        private void DeleteAllEntries() { throw new NotImplementedException(); }
-        private void ExportHosts(string format) { throw new NotImplementedException(); }
-        private string SelectHost(ServerEntry s) { throw new NotImplementedException(); }
-        private static string ProtoText(string proto) { throw new NotImplementedException(); }
-        private static int DefaultPort(string proto) { throw new NotImplementedException(); }
-        private void SelectById(string id) { throw new NotImplementedException(); }
-        private static (string Host1, string Host2, int? Port, string User, string Password, string Room, string Remark) ParseServerInfo(string text) { throw new NotImplementedException(); }
-        private void UpdateExpireStatus() { throw new NotImplementedException(); }
+        private void OnServerFormKeyDown(object sender, KeyEventArgs e) { }
+        private void SetStartupPassword() { }
+        private void CopyText(string text, bool sensitive = false) { }
+        private void CopyFullLoginInfo() { }
+        private void CopyCommand(string kind) { }
+        private void DeleteEntry() { }
+        private void DeleteAllEntries() { }
+        private void ExportHosts(string format) { }
+        private static (string Host1, string Host2, int? Port, string User, string Password, string Room, string Remark) ParseServerInfo(string text) { return (null, null, null, null, null, null, null); }
+        private void UpdateExpireStatus() { }
+
+        /// <summary>Host (the telecom line), or Host2 when the entry's default line is unicom and Host2 is set.</summary>
+        private string SelectHost(ServerEntry s)
+        {
+            object line;
+            if (s.Extra != null && s.Extra.TryGetValue("defaultLine", out line) && (line as string) == "unicom" && !Net35.IsWhite(s.Host2))
+                return s.Host2;
+            return s.Host ?? "";
+        }
+
+        private string SelHost()
+        {
+            var s = Sel;
+            return s == null ? "" : SelectHost(s);
+        }
+
+        private static string ProtoText(string proto)
+        {
+            return (proto ?? "rdp").ToUpperInvariant();
+        }
+
+        private static int DefaultPort(string proto)
+        {
+            switch ((proto ?? "rdp").ToLowerInvariant())
+            {
+                case "ssh":
+                case "sftp": return 22;
+                case "ftp": return 21;
+                default: return 3389;
+            }
+        }
+
+        private void SelectById(string id)
+        {
+            _list.SelectedItems.Clear();
+            foreach (ListViewItem item in _list.Items)
+            {
+                if ((item.Tag as ServerEntry)?.Id != id) continue;
+                item.Selected = true;
+                item.EnsureVisible();
+                break;
+            }
+        }
     }
 }

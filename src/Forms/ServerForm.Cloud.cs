@@ -17,7 +17,7 @@ namespace ShortcutToolkit.Forms
 
         private void BuildCloudPanel() { _cloudList = new ListView(); _cloudStatusBar = new Label(); }
         private ToolStripMenuItem BuildCloudMenu() { return new ToolStripMenuItem("云端"); }
-        private string GetCloudPassword() { throw new NotImplementedException(); }
-        private void UpdateCloudStatus(string message) { throw new NotImplementedException(); }
+        private string GetCloudPassword() { return null; }
+        private void UpdateCloudStatus(string message) { }
     }
 }
