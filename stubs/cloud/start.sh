@@ -10,7 +10,7 @@ HERE="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 CRT=/usr/local/share/ca-certificates/toolkit-cloud-stub.crt
 KEY=/etc/ssl/private/toolkit-cloud-stub.key
 PIDFILE="/tmp/toolkit-cloud-stub-$PORT.pid"
-LOG="$HERE/../cloud-$PORT.log"
+LOG="$(dirname "$HERE")/cloud-$PORT.log"
 URL="https://localhost:$PORT/api/v1/platform/config"
 
 if ! command -v curl >/dev/null || ! command -v openssl >/dev/null || ! command -v update-ca-certificates >/dev/null; then
@@ -28,10 +28,15 @@ fi
         chmod 600 "$KEY.tmp"
         mv "$KEY.tmp" "$KEY" && mv "$CRT.tmp" "$CRT"
         update-ca-certificates >/dev/null 2>&1
-        # Mono's own store (ca-certificates-mono's hook normally does this; do it when the hook is missing)
-        if command -v cert-sync >/dev/null && [ ! -e /etc/ca-certificates/update.d/mono-keystore ]; then
+    fi
+    # Mono's store (ca-certificates-mono's hook fills it) must hold this very certificate. cert-sync names
+    # entries by subject hash, so replacing an older localhost certificate drops both: a second run adds it.
+    if command -v cert-sync >/dev/null; then
+        MONO_CERT="/usr/share/.mono/new-certs/Trust/$(openssl x509 -hash -noout -in "$CRT").0"
+        for _ in 1 2; do
+            cmp -s <(openssl x509 -in "$CRT") <(openssl x509 -in "$MONO_CERT" 2>/dev/null) && break
             cert-sync --quiet /etc/ssl/certs/ca-certificates.crt >/dev/null 2>&1 || true
-        fi
+        done
     fi
 ) 9>/tmp/toolkit-cloud-stub-cert.lock
 
@@ -45,7 +50,6 @@ if [ -s "$PIDFILE" ]; then
     rm -f "$PIDFILE"
 fi
 
-cd "$HERE"
 nohup python3 "$HERE/server.py" "$PORT" "$CRT" "$KEY" >>"$LOG" 2>&1 </dev/null &
 echo $! >"$PIDFILE"
 
