@@ -2,7 +2,7 @@
 """Stand-in for the product's cloud platform (the HTTPS service behind the server tool's cloud tab):
 cloud accounts (login, token refresh, logout, login history, verification codes, password change),
 the encrypted server-list sync (check/pull/push with data versions), the platform config and the ads.
-Serves the contract in /work/wt/CLOUD-CONTRACT.md; Python 3 standard library only.
+Speaks the paths CloudAuthService, CloudSyncService, RemoteService and AdsService call; Python 3 standard library only.
 State is seeded from data.json beside this file and kept in memory while the server runs;
 verification codes go to stubs/outbox.txt instead of mail and SMS.
 
@@ -10,7 +10,6 @@ Usage: server.py PORT CERT_FILE KEY_FILE   (started by start.sh; access-token TT
 """
 import json
 import os
-import random
 import secrets
 import ssl
 import sys
@@ -151,9 +150,7 @@ class Handler(BaseHTTPRequestHandler):
     def send_code(self):
         _, _, acct = self.session()
         channel = self.body.get("channel") or "email"
-        if channel not in DATA["platform"]["verify_channels"]:
-            raise ApiError(400, "CHANNEL_INVALID", "不支持的验证方式")
-        code = "%06d" % random.randint(0, 999999)
+        code = "%06d" % secrets.randbelow(1000000)
         acct["codes"][channel] = (code, time.time() + CODE_TTL)
         with open(OUTBOX, "a", encoding="utf-8") as f:
             f.write("%s\t%s\t%s\t%s\n" % (now_text(), channel, acct["email"], code))
@@ -167,14 +164,11 @@ class Handler(BaseHTTPRequestHandler):
         code, exp = acct["codes"].get(b.get("channel") or "email", ("", 0))
         if not code or code != str(b.get("code") or "").strip() or exp < time.time():
             raise ApiError(400, "CODE_INVALID", "验证码错误或已过期")
-        if not b.get("new_password"):
-            raise ApiError(400, "PASSWORD_EMPTY", "新密码不能为空")
         acct["password"] = b["new_password"]
         acct["codes"].clear()
         email = acct["email"].lower()
         for other in [k for k, s in SESSIONS.items() if s["email"] == email and k != sid]:
             del SESSIONS[other]
-        self.record(acct, "change_password", "success")
         return {}
 
     # ---- server-list sync ----
