@@ -29,8 +29,9 @@ namespace ShortcutToolkit.Forms
             _log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = UiTheme.Surface, ForeColor = UiTheme.Text };
             _bar = new ProgressBar { Dock = DockStyle.Bottom, Height = 20 };
             _list = new ListView { Dock = DockStyle.Top, Height = 220, View = View.Details, FullRowSelect = true, GridLines = true, BackColor = UiTheme.Surface, ForeColor = UiTheme.Text };
-            foreach (var c in new[] { "序号", "区名", "目录", "基础端口", "网关数", "启动延迟", "冲突端口", "状态" })
-                _list.Columns.Add(c, c == "目录" ? 200 : 70);
+            var columns = new[] { "序号", "区名", "目录", "基础端口", "网关数", "启动延迟", "冲突端口", "状态" };
+            var widths = new[] { 40, 70, 170, 64, 50, 64, 70, 70 };
+            for (int i = 0; i < columns.Length; i++) _list.Columns.Add(columns[i], widths[i]);
             _buttons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 44, Padding = new Padding(4) };
             AddButton("识别引擎", DetectEngine);
             AddButton("规划", () => Plan());
@@ -38,7 +39,7 @@ namespace ShortcutToolkit.Forms
             AddButton("启动", () => RunOff("启动", StartAction()));
             AddButton("停止", () => RunOff("停止", StopAction()));
             AddButton("导出计划", ExportPlan);
-            _grid = new PropertyGrid { Dock = DockStyle.Left, Width = 320, SelectedObject = _cfg, ToolbarVisible = false };
+            _grid = new PropertyGrid { Dock = DockStyle.Left, Width = 290, SelectedObject = _cfg, ToolbarVisible = false };
             Controls.Add(_log);
             Controls.Add(_bar);
             Controls.Add(_list);
@@ -48,7 +49,7 @@ namespace ShortcutToolkit.Forms
 
         private void AddButton(string text, Action click)
         {
-            var b = new Button { Text = text, Size = new Size(90, 30) };
+            var b = new Button { Text = text, Size = new Size(82, 30) };
             b.Click += (_, __) => click();
             _buttons.Controls.Add(b);
         }
@@ -72,13 +73,13 @@ namespace ShortcutToolkit.Forms
             _buttons.Enabled = false;
             _bar.Value = 0;
             Log("开始" + title);
-            try
+            // 结果也从后台线程记录，排在该操作自己的日志之后
+            await Task.Run(() =>
             {
-                var r = await Task.Run(work);
-                Log(title + "：" + r.Message);
-            }
-            catch (Exception ex) { Log(title + "失败：" + ex.Message); }
-            finally { _buttons.Enabled = true; }
+                try { Log(title + "：" + work().Message); }
+                catch (Exception ex) { Log(title + "失败：" + ex.Message); }
+            });
+            _buttons.Enabled = true;
         }
 
         private async void DetectEngine()
