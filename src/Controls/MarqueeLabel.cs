@@ -49,8 +49,7 @@ namespace ShortcutToolkit.Controls
         protected override void OnPaint(PaintEventArgs e)
         {
             e.Graphics.Clear(BackColor);
-            TextRenderer.DrawText(e.Graphics, _text, Font, new Rectangle(_offset, 0, int.MaxValue / 2, Height), ForeColor,
-                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
+            TextRenderer.DrawText(e.Graphics, _text, Font, new Point(_offset, (Height - Font.Height) / 2), ForeColor, TextFormatFlags.NoPrefix);
         }
 
         protected override void Dispose(bool disposing)

@@ -80,8 +80,12 @@ namespace ShortcutToolkit.Tests
         public void AdsMarquee_ShowsEnabledTickerAds_ElseFallback()
         {
             TestEnv.UseTempDataDir();
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             var listener = new HttpListener();
-            listener.Prefixes.Add("http://localhost:9471/");
+            listener.Prefixes.Add(url + "/");
             listener.Start();
             listener.BeginGetContext(ar =>
             {
@@ -97,11 +101,11 @@ namespace ShortcutToolkit.Tests
             }, null);
             try
             {
-                Assert.Equal("甲|https://a.example|https://a.example,https://d.example", MarqueeAfterLoad("http://localhost:9471"));
+                Assert.Equal("甲|https://a.example|https://a.example,https://d.example", MarqueeAfterLoad(url));
             }
             finally { listener.Close(); }
 
-            string fallback = MarqueeAfterLoad("http://localhost:9471");
+            string fallback = MarqueeAfterLoad(url);
             Assert.StartsWith("示例集市", fallback);
             Assert.EndsWith("|https://www.market-hub.example|https://www.market-hub.example", fallback);
         }
