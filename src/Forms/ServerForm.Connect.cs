@@ -160,7 +160,7 @@ namespace ShortcutToolkit.Forms
         {
             if (list.Count == 0) return;
             bool usePing = SettingsService.Load().UsePingFirst;
-            var targets = list.Select(s => new { s.Id, Host = SelectHost(s), Port = s.Port ?? DefaultPort(s.Proto) }).ToList();
+            var targets = list.Select(s => new { s.Id, s.Remark, Host = SelectHost(s), Port = s.Port ?? DefaultPort(s.Proto) }).ToList();
             _statusLabel.Text = "正在检测 " + targets.Count + " 台服务器的连通…";
             var results = await Task.WhenAll(targets.Select(t => Task.Run(() => CheckOnlineAsync(t.Host, t.Port, usePing))));
             if (IsDisposed) return;
@@ -172,7 +172,7 @@ namespace ShortcutToolkit.Forms
                 _status[t.Id] = r.Status;
                 if (r.Latency >= 0) _latency[t.Id] = r.Latency; else _latency.Remove(t.Id);
                 if (r.Ping >= 0) _pingLatency[t.Id] = r.Ping; else _pingLatency.Remove(t.Id);
-                if (r.Latency < 0) offline.Add(t.Host + ":" + t.Port);
+                if (r.Latency < 0) offline.Add((Net35.IsWhite(t.Remark) ? "" : t.Remark + "  ") + t.Host + ":" + t.Port);
             }
             RefreshList();
             _statusLabel.Text = doneMessage + " 在线 " + (targets.Count - offline.Count) + " 台，离线 " + offline.Count + " 台。";
