@@ -32,7 +32,9 @@ namespace ShortcutToolkit.Tests
                 {
                     string rdp = p.StartInfo.Arguments.Trim('"');
                     Assert.StartsWith(Path.GetTempPath(), rdp);
-                    return File.ReadAllText(rdp, Encoding.Unicode).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    string text = File.ReadAllText(rdp, Encoding.Unicode);
+                    File.Delete(rdp);
+                    return text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
                 }
                 finally { p.Kill(); }
             }
