@@ -134,7 +134,14 @@ namespace ShortcutToolkit.Forms
             return _cloudPassword;
         }
 
+        /// <summary>Called when a cloud operation has ended, so an empty list here is worth the diagnosis.</summary>
         private void UpdateCloudStatus(string message)
+        {
+            ShowCloudServers(message);
+            DiagnoseEmptyCloud();
+        }
+
+        private void ShowCloudServers(string message)
         {
             if (_cloudSync != null)
             {
@@ -144,7 +151,6 @@ namespace ShortcutToolkit.Forms
             if (message != null) _cloudMessage = message;
             RefreshCloudList();
             if (!Net35.IsWhite(_cloudMessage)) _cloudStatusBar.Text += "  |  " + _cloudMessage.Replace("\n", " ");
-            DiagnoseEmptyCloud();
         }
 
         /// <summary>「云端为空诊断」: the platform reported servers at the last pull but the list came out empty.</summary>
@@ -207,23 +213,25 @@ namespace ShortcutToolkit.Forms
                 return;
             }
             _cloudOperationBusy = true;
-            UpdateCloudStatus("正在连接云端…");
+            const string connecting = "正在连接云端…";
+            UpdateCloudStatus(connecting);
             try
             {
                 var r = await Task.Run(() => sync.InitializeSync(pwd));
-                UpdateCloudStatus(r.Item1 ? "已连接云端" : r.Item2);
+                // A message the sync raised meanwhile (such as a fallback to the plain rows) stays shown.
+                UpdateCloudStatus(!r.Item1 ? r.Item2 : _cloudMessage == connecting ? "已连接云端" : null);
             }
             catch (Exception ex) { UpdateCloudStatus(ex.Message); }
             finally { _cloudOperationBusy = false; }
         }
 
-        /// <summary>The sync raises its events on worker threads; they reach the UI thread here, for the current sync only.</summary>
+        /// <summary>The sync raises its events on worker threads, also midway through an operation; they reach the UI thread here, for the current sync only.</summary>
         private void OnCloudSyncEvent(CloudSyncService sync, string message)
         {
             try
             {
                 if (IsDisposed || !IsHandleCreated) return;
-                BeginInvoke(new Action(() => { if (!IsDisposed && sync == _cloudSync) UpdateCloudStatus(message); }));
+                BeginInvoke(new Action(() => { if (!IsDisposed && sync == _cloudSync) ShowCloudServers(message); }));
             }
             catch (InvalidOperationException) { }
         }
