@@ -111,10 +111,12 @@ namespace ShortcutToolkit.Forms
             _localContentPanel.Controls.Add(localLayout);
             // The local and cloud panels share row 4. Only one is visible at a time, and the cloud
             // panel starts hidden.
-            root.Controls.Add(_localContentPanel, 0, 4);
+            var content = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty };
+            content.Controls.Add(_localContentPanel);
+            root.Controls.Add(content, 0, 4);
 
             // 云端内容
-            root.Controls.Add(_cloudContentPanel, 0, 4);
+            content.Controls.Add(_cloudContentPanel);
             _cloudContentPanel.Visible = false;
 
             // 底部状态栏 + 广告
