@@ -17,7 +17,7 @@ namespace ShortcutToolkit.Forms
         {
             var ctx = new ContextMenuStrip { Items = {
                 { "新增服务器", null, (_, __) => AddServerByDialog() },
-                { "智能粘贴批量添加", null, (_, __) => SmartPasteDialog.Show(this, _unlocked, _servers) }
+                { "智能粘贴批量添加", null, (_, __) => { SmartPasteDialog.Show(this, _unlocked, _servers); RefreshList(); } }
             } };
             _miEdit = new ToolStripMenuItem("编辑服务器", null, (_, __) => EditSelectedByDialog());
             ctx.Items.Add(_miEdit);

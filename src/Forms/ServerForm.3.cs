@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using Newtonsoft.Json;
 using ShortcutToolkit.Controls;
 using ShortcutToolkit.Models;
 using ShortcutToolkit.Services;
@@ -131,19 +135,192 @@ namespace ShortcutToolkit.Forms
             list.ColumnClick += (_, e) => SortByColumn(e.Column);
             list.ContextMenuStrip = BuildListMenu();
             list.DoubleClick += (_, __) => { if (_doubleClickConnect) ConnectSelected(); };
+            // Dragging a row onto another moves its entry there in _servers: the custom order that is saved.
+            list.AllowDrop = true;
+            list.ItemDrag += (_, e) => { if (_unlocked) list.DoDragDrop(e.Item, DragDropEffects.Move); };
+            list.DragOver += (_, e) => e.Effect = e.Data.GetDataPresent(typeof(ListViewItem)) ? DragDropEffects.Move : DragDropEffects.None;
+            list.DragDrop += (_, e) =>
+            {
+                var pt = list.PointToClient(new Point(e.X, e.Y));
+                MoveEntry((e.Data.GetData(typeof(ListViewItem)) as ListViewItem)?.Tag as ServerEntry, list.GetItemAt(pt.X, pt.Y)?.Tag as ServerEntry);
+            };
             return list;
         }
 
-        private void OnServerFormKeyDown(object sender, KeyEventArgs e) { }
-        private void SetStartupPassword() { }
-        private void CopyText(string text, bool sensitive = false) { }
-        private void CopyFullLoginInfo() { }
-        private void CopyCommand(string kind) { }
-        private void DeleteEntry() { }
-        private void DeleteAllEntries() { }
-        private void ExportHosts(string format) { }
-        private static (string Host1, string Host2, int? Port, string User, string Password, string Room, string Remark) ParseServerInfo(string text) { return (null, null, null, null, null, null, null); }
-        private void UpdateExpireStatus() { }
+        /// <summary>Moves an entry to the target's place (after it when moving down); no target moves it to the end.</summary>
+        private void MoveEntry(ServerEntry moved, ServerEntry target)
+        {
+            int from = _servers.IndexOf(moved);
+            if (from < 0 || moved == target) return;
+            int to = target == null ? _servers.Count - 1 : _servers.IndexOf(target);
+            if (to < 0) return;
+            _servers.RemoveAt(from);
+            _servers.Insert(to, moved);
+            ServerStorage.Save(_servers);
+            RefreshList();
+            SelectById(moved.Id);
+            _statusLabel.Text = "已调整顺序：" + SelectHost(moved) + (_sortColumn >= 0 ? "（当前按列排序显示，恢复自定义排序后可见）" : "");
+        }
+
+        private void OnServerFormKeyDown(object sender, KeyEventArgs e)
+        {
+            // The keys act on the local list only, so typing in the cloud tab's boxes is left alone.
+            if (!_localContentPanel.Visible) return;
+            if (e.KeyCode == Keys.Delete) DeleteEntry();
+            else if (e.KeyCode == Keys.Enter) ConnectSelected();
+            else if (e.Control && e.KeyCode == Keys.V) SmartAddFromClipboard();
+            else return;
+            e.Handled = true;
+        }
+
+        private void SetStartupPassword()
+        {
+            const string title = "设置启动密码";
+            string current, first, second;
+            if (MasterVault.HasMasterPassword)
+            {
+                if (!ServerUnlockDialog.Prompt(this, title, "请输入当前的软件启动密码。", out current)) return;
+                if (!MasterVault.TryUnlock(current)) { MessageBox.Show(this, "当前密码错误，启动密码未修改。", title, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            }
+            if (!ServerUnlockDialog.Prompt(this, title, "请输入新的软件启动密码（留空则取消启动密码）。", out first)) return;
+            if (!ServerUnlockDialog.Prompt(this, title, "请再次输入新的软件启动密码。", out second)) return;
+            if (first != second) { MessageBox.Show(this, "两次输入的密码不一致，启动密码未修改。", title, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            MasterVault.SetMasterPassword(first);
+            MessageBox.Show(this, first.Length == 0 ? "已取消启动密码，打开服务器工具不再询问密码。" : "启动密码已设置，下次打开服务器工具时需要输入。", title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        private void CopyText(string text, bool sensitive = false)
+        {
+            if (string.IsNullOrEmpty(text)) return;
+            Clipboard.SetText(text);
+            if (!sensitive) { _statusLabel.Text = "已复制到剪贴板：" + text; return; }
+            int seconds = Math.Max(1, SettingsService.Load().ClipboardClearSeconds);
+            _statusLabel.Text = "已复制到剪贴板，" + seconds + " 秒后自动清除。";
+            var timer = new Timer { Interval = seconds * 1000 };
+            timer.Tick += (_, __) =>
+            {
+                timer.Dispose();
+                // Only our own copy is cleared; anything the user copied since then stays.
+                if (Clipboard.ContainsText() && Clipboard.GetText() == text) Clipboard.Clear();
+            };
+            timer.Start();
+        }
+
+        private void CopyFullLoginInfo()
+        {
+            var s = Sel;
+            if (s == null) return;
+            CopyText("IP：" + SelectHost(s) + "\r\n端口：" + (s.Port ?? DefaultPort(s.Proto)) + "\r\n账号：" + s.Username + "\r\n密码：" + s.Password, true);
+        }
+
+        private void CopyCommand(string kind)
+        {
+            var s = Sel;
+            if (s == null) return;
+            string target = (Net35.IsWhite(s.Username) ? "" : s.Username + "@") + SelectHost(s);
+            int port = s.Port ?? DefaultPort(s.Proto);
+            CopyText(kind == "ssh" ? "ssh -p " + port + " " + target
+                : s.Proto == "ftp" ? "ftp " + SelectHost(s) + " " + port
+                : "sftp -P " + port + " " + target);
+        }
+
+        private void DeleteEntry()
+        {
+            if (!_unlocked || _list.SelectedItems.Count == 0) return;
+            var picked = _list.SelectedItems.Cast<ListViewItem>().Select(i => i.Tag as ServerEntry).ToList();
+            string what = picked.Count == 1 ? SelectHost(picked[0]) : "选中的 " + picked.Count + " 台服务器";
+            if (MessageBox.Show(this, "确认删除 " + what + "？", "删除确认", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
+            _servers.RemoveAll(picked.Contains);
+            ServerStorage.Save(_servers);
+            RefreshList();
+            _statusLabel.Text = "已删除 " + what + "。";
+        }
+
+        private void DeleteAllEntries()
+        {
+            if (!_unlocked || _servers.Count == 0) return;
+            if (MessageBox.Show(this, "确认删除全部 " + _servers.Count + " 台本地服务器？删除前会在 server-history 保留备份。", "删除确认",
+                MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
+            string backupDir = Net35.Combine(AppPaths.DataDir, "server-history");
+            Directory.CreateDirectory(backupDir);
+            ServerStorage.Save(_servers);
+            File.Copy(AppPaths.ServersPath, Net35.Combine(backupDir,
+                "local-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N") + ".backup"));
+            _servers.Clear();
+            ServerStorage.Save(_servers);
+            RefreshList();
+            _statusLabel.Text = "已删除全部本地服务器，备份在 server-history 文件夹。";
+        }
+
+        private void ExportHosts(string format)
+        {
+            if (!_unlocked) { MessageBox.Show(this, "主机列表已锁定，请先解锁。", "安全锁"); return; }
+            using (var dlg = new SaveFileDialog { Filter = "CSV 文件 (*.csv)|*.csv", FileName = "servers-" + DateTime.Now.ToString("yyyyMMdd") + "." + format })
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                var lines = new List<string> { "Id,协议,名称,主机,备用主机,端口,账号,密码,机房,到期,备注,更新时间,扩展" };
+                foreach (var s in _servers)
+                    lines.Add(string.Join(",", new[] { s.Id, s.Proto, s.Name, s.Host, s.Host2, s.PortStr, s.Username, s.Password, s.ServerRoom,
+                        s.ExpireDate, s.Remark, s.UpdatedAt, s.Extra == null ? "" : JsonConvert.SerializeObject(s.Extra) }.Select(CsvField)));
+                Net35.WriteAllLines(dlg.FileName, lines, new UTF8Encoding(true));
+                _statusLabel.Text = "已导出 " + _servers.Count + " 台服务器：" + dlg.FileName;
+            }
+        }
+
+        private static string CsvField(string value)
+        {
+            value = value ?? "";
+            return value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
+        }
+
+        /// <summary>
+        /// Reads a provider's message line by line as "label：value" (full-width or ASCII colon). Labels
+        /// with IP/地址/主机 give the hosts (the second one is Host2); what is not found is null.
+        /// </summary>
+        internal static (string Host1, string Host2, int? Port, string User, string Password, string Room, string Remark) ParseServerInfo(string text)
+        {
+            string host1 = null, host2 = null, user = null, password = null, room = null, remark = null;
+            int? port = null;
+            foreach (string raw in (text ?? "").Split('\n'))
+            {
+                string line = raw.Trim();
+                int colon = line.IndexOfAny(new[] { '：', ':' });
+                if (colon <= 0) continue;
+                string label = line.Substring(0, colon), value = line.Substring(colon + 1).Trim();
+                if (value.Length == 0) continue;
+                if (label.Contains("端口"))
+                {
+                    var digits = Regex.Match(value, @"\d+");
+                    if (port == null && digits.Success) port = int.Parse(digits.Value);
+                }
+                else if (label.Contains("密码")) password = password ?? value;
+                else if (label.Contains("账号") || label.Contains("用户")) user = user ?? value;
+                else if (label.Contains("机房")) room = room ?? value;
+                else if (label.Contains("备注")) remark = remark ?? value;
+                else if (label.IndexOf("IP", StringComparison.OrdinalIgnoreCase) >= 0 || label.Contains("地址") || label.Contains("主机"))
+                {
+                    if (host1 == null) host1 = value;
+                    else if (host2 == null && value != host1) host2 = value;
+                }
+            }
+            return (host1, host2, port, user, password, room, remark);
+        }
+
+        private void UpdateExpireStatus()
+        {
+            var expired = new List<string>();
+            var soon = new List<string>();
+            foreach (var s in _servers)
+            {
+                DateTime date;
+                if (!DateTime.TryParse(s.ExpireDate, out date)) continue;
+                if (date.Date < DateTime.Today) expired.Add(SelectHost(s));
+                else if (date.Date <= DateTime.Today.AddDays(7)) soon.Add(SelectHost(s));
+            }
+            if (expired.Count + soon.Count == 0) return;
+            _statusLabel.Text = "到期提醒：" + (expired.Count > 0 ? "已过期 " + expired.Count + " 台（" + string.Join("、", expired) + "）" : "")
+                + (expired.Count > 0 && soon.Count > 0 ? "；" : "") + (soon.Count > 0 ? "7 天内到期 " + soon.Count + " 台（" + string.Join("、", soon) + "）" : "");
+        }
 
         /// <summary>Host (the telecom line), or Host2 when the entry's default line is unicom and Host2 is set.</summary>
         private string SelectHost(ServerEntry s)
@@ -165,7 +342,7 @@ namespace ShortcutToolkit.Forms
             return (proto ?? "rdp").ToUpperInvariant();
         }
 
-        private static int DefaultPort(string proto)
+        internal static int DefaultPort(string proto)
         {
             switch ((proto ?? "rdp").ToLowerInvariant())
             {
