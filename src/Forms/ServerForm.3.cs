@@ -192,7 +192,8 @@ namespace ShortcutToolkit.Forms
         private void CopyText(string text, bool sensitive = false)
         {
             if (string.IsNullOrEmpty(text)) return;
-            Clipboard.SetText(text);
+            // SetDataObject, not SetText: under Mono, SetText leaves the clipboard unable to read other programs' text.
+            Clipboard.SetDataObject(text, true);
             if (!sensitive) { _statusLabel.Text = "已复制到剪贴板：" + text; return; }
             int seconds = Math.Max(1, SettingsService.Load().ClipboardClearSeconds);
             _statusLabel.Text = "已复制到剪贴板，" + seconds + " 秒后自动清除。";
