@@ -20,6 +20,7 @@ namespace ShortcutToolkit.Forms
             _adsMarquee.Click += (_, __) => OfficialAboutForm.OpenLink(this, _adsLink);
             _adsMarquee.Cycled += (_, __) => ShowAd(_adsIndex + 1);
             _adsTimer.Tick += (_, __) => RefreshAdsAsync();
+            Disposed += (_, __) => _adsTimer.Dispose();
             RefreshAdsAsync();
         }
 
