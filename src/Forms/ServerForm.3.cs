@@ -116,7 +116,8 @@ namespace ShortcutToolkit.Forms
             return _protoFilter ?? "";
         }
 
-        private ListView BuildList()
+        /// <summary>The details ListView of the local and cloud lists: the columns they share, then the given ones.</summary>
+        private static ListView NewServerListView(params object[][] moreColumns)
         {
             var list = new ListView
             {
@@ -130,8 +131,14 @@ namespace ShortcutToolkit.Forms
                 ForeColor = UiTheme.Text
             };
             foreach (var c in new[] { new object[] { "协议", 60 }, new object[] { "主机", 130 }, new object[] { "端口", 55 }, new object[] { "账号", 90 },
-                new object[] { "机房", 70 }, new object[] { "到期", 85 }, new object[] { "备注", 100 }, new object[] { "状态", 70 }, new object[] { "延迟", 55 } })
+                new object[] { "机房", 70 }, new object[] { "到期", 85 }, new object[] { "备注", 100 } }.Concat(moreColumns))
                 list.Columns.Add((string)c[0], (int)c[1]);
+            return list;
+        }
+
+        private ListView BuildList()
+        {
+            var list = NewServerListView(new object[] { "状态", 70 }, new object[] { "延迟", 55 });
             list.ColumnClick += (_, e) => SortByColumn(e.Column);
             list.ContextMenuStrip = BuildListMenu();
             list.DoubleClick += (_, __) => { if (_doubleClickConnect) ConnectSelected(); };

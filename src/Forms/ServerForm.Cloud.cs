@@ -50,20 +50,7 @@ namespace ShortcutToolkit.Forms
             _cloudLoginPanel.Controls.Add(_cloudLoginButton);
             _cloudLoginPanel.Controls.Add(new Label { Text = "云端数据用登录密码加密后上传，密码只保存在内存中。", Location = new Point(60, 216), AutoSize = true, ForeColor = UiTheme.MutedText });
 
-            _cloudList = new ListView
-            {
-                Dock = DockStyle.Fill,
-                View = View.Details,
-                FullRowSelect = true,
-                GridLines = true,
-                MultiSelect = true,
-                HideSelection = false,
-                BackColor = UiTheme.Surface,
-                ForeColor = UiTheme.Text
-            };
-            foreach (var c in new[] { new object[] { "协议", 60 }, new object[] { "主机", 130 }, new object[] { "端口", 55 }, new object[] { "账号", 90 },
-                new object[] { "机房", 70 }, new object[] { "到期", 85 }, new object[] { "备注", 100 }, new object[] { "更新时间", 130 } })
-                _cloudList.Columns.Add((string)c[0], (int)c[1]);
+            _cloudList = NewServerListView(new object[] { "更新时间", 130 });
             var ctx = new ContextMenuStrip();
             ctx.Items.Add("新增云服务器", null, (_, __) => AddCloudServer());
             var edit = ctx.Items.Add("编辑", null, (_, __) => EditCloudServer());
