@@ -305,7 +305,7 @@ namespace ShortcutToolkit.Forms
                 else if (label.Contains("账号") || label.Contains("用户")) user = user ?? value;
                 else if (label.Contains("机房")) room = room ?? value;
                 else if (label.Contains("备注")) remark = remark ?? value;
-                else if (label.IndexOf("IP", StringComparison.OrdinalIgnoreCase) >= 0 || label.Contains("地址") || label.Contains("主机"))
+                else if (label.Contains("IP") || label.Trim().Equals("ip", StringComparison.OrdinalIgnoreCase) || label.Contains("地址") || label.Contains("主机"))
                 {
                     if (host1 == null) host1 = value;
                     else if (host2 == null && value != host1) host2 = value;
@@ -314,7 +314,7 @@ namespace ShortcutToolkit.Forms
             return (host1, host2, port, user, password, room, remark);
         }
 
-        private void UpdateExpireStatus()
+        private void UpdateExpireStatus(string prefix = "")
         {
             var expired = new List<string>();
             var soon = new List<string>();
@@ -326,7 +326,7 @@ namespace ShortcutToolkit.Forms
                 else if (date.Date <= DateTime.Today.AddDays(7)) soon.Add(SelectHost(s));
             }
             if (expired.Count + soon.Count == 0) return;
-            _statusLabel.Text = "到期提醒：" + (expired.Count > 0 ? "已过期 " + expired.Count + " 台（" + string.Join("、", expired) + "）" : "")
+            _statusLabel.Text = prefix + "到期提醒：" + (expired.Count > 0 ? "已过期 " + expired.Count + " 台（" + string.Join("、", expired) + "）" : "")
                 + (expired.Count > 0 && soon.Count > 0 ? "；" : "") + (soon.Count > 0 ? "7 天内到期 " + soon.Count + " 台（" + string.Join("、", soon) + "）" : "");
         }
 

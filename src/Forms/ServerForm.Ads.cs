@@ -27,6 +27,7 @@ namespace ShortcutToolkit.Forms
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             _adsTimer.Stop();
+            _onlineTimer.Stop();
             base.OnFormClosed(e);
         }
 

@@ -108,7 +108,10 @@ namespace ShortcutToolkit.Forms
             return menu;
         }
 
-        /// <summary>The login password, asked once with ServerUnlockDialog when the form resumed a saved login.</summary>
+        /// <summary>
+        /// The login password, asked with ServerUnlockDialog when the form resumed a saved login and kept once the
+        /// platform accepts it; a refused one is asked again at the next cloud operation.
+        /// </summary>
         private string GetCloudPassword()
         {
             if (_cloudPassword == null && _cloudLoggedIn && !_cloudPasswordAsked)
@@ -116,7 +119,15 @@ namespace ShortcutToolkit.Forms
                 _cloudPasswordAsked = true;
                 string pwd;
                 if (ServerUnlockDialog.Prompt(this, "云端密码", "请输入云账号 " + _cloudAuth.Config.Email + " 的登录密码，用于解密云端数据。", out pwd) && !string.IsNullOrEmpty(pwd))
-                    _cloudPassword = pwd;
+                {
+                    var r = _cloudAuth.Login(_cloudAuth.Config.Email, pwd);
+                    if (r.Ok) _cloudPassword = pwd;
+                    else
+                    {
+                        _cloudPasswordAsked = false;
+                        MessageBox.Show(this, "云端密码未通过验证：" + r.Err, "云端密码", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    }
+                }
             }
             return _cloudPassword;
         }
@@ -273,13 +284,15 @@ namespace ShortcutToolkit.Forms
             _cloudOperationBusy = true;
             try
             {
-                // The password is also the key: read the latest cloud data with the old one, save it under the new one.
+                // The password is also the key: read the latest cloud data with the old one, save it under the new one
+                // (an empty list too), then read it back with the new one, which the sync keeps from then on.
                 var r = await Task.Run(() =>
                 {
                     var pulled = sync.RefreshCloud(oldPwd);
                     if (!pulled.Ok) return pulled;
                     var snap = sync.ReadSnapshot();
-                    return snap.Servers.Count == 0 ? pulled : sync.SaveSnapshot(snap.Servers, snap.Version, newPwd, email);
+                    var saved = sync.SaveSnapshot(snap.Servers, snap.Version, newPwd, email);
+                    return saved.Ok ? sync.RefreshCloud(newPwd) : saved;
                 });
                 UpdateCloudStatus(r.Item1 ? "密码已修改，云端数据已用新密码重新加密" : r.Item2);
                 if (!r.Item1) MessageBox.Show(this, "密码已修改，但云端数据未能重新加密：" + r.Item2, "修改云账号密码", MessageBoxButtons.OK, MessageBoxIcon.Warning);

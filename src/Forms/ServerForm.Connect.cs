@@ -158,7 +158,7 @@ namespace ShortcutToolkit.Forms
 
         private async void RefreshOnlineAsync(List<ServerEntry> list, string doneMessage, bool notifyOffline)
         {
-            if (list.Count == 0) return;
+            if (list.Count == 0 || !_unlocked) return;
             bool usePing = SettingsService.Load().UsePingFirst;
             var targets = list.Select(s => new { s.Id, s.Remark, Host = SelectHost(s), Port = s.Port ?? DefaultPort(s.Proto) }).ToList();
             _statusLabel.Text = "正在检测 " + targets.Count + " 台服务器的连通…";
@@ -176,6 +176,7 @@ namespace ShortcutToolkit.Forms
             }
             RefreshList();
             _statusLabel.Text = doneMessage + " 在线 " + (targets.Count - offline.Count) + " 台，离线 " + offline.Count + " 台。";
+            UpdateExpireStatus(_statusLabel.Text + " ");
             if (notifyOffline && offline.Count > 0)
                 MessageBox.Show(this, "以下服务器离线：\n" + string.Join("\n", offline), "离线提醒", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }

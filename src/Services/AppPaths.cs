@@ -92,12 +92,12 @@ namespace ShortcutToolkit.Services
         {
             Directory.CreateDirectory(target);
             foreach (string dir in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
-                Directory.CreateDirectory(Net35.Combine(target, dir.Substring(source.TrimEnd('\\').Length).TrimStart('\\')));
+                Directory.CreateDirectory(Net35.Combine(target, dir.Substring(source.TrimEnd('\\', '/').Length).TrimStart('\\', '/')));
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
                 // Example: source C:\Old\ and file C:\Old\icons\a.ico give icons\a.ico. Existing
                 // files in the target are overwritten.
-                string rel = file.Substring(source.TrimEnd('\\').Length).TrimStart('\\');
+                string rel = file.Substring(source.TrimEnd('\\', '/').Length).TrimStart('\\', '/');
                 string dst = Net35.Combine(target, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(dst));
                 File.Copy(file, dst, true);

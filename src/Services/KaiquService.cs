@@ -163,7 +163,7 @@ namespace ShortcutToolkit.Services
                 L(string.Format("[{0}] 复制 {1} 个文件", job.ZoneName, count));
                 // 2) 扫描并修改原始配置文件(路径/端口是否变更由现有文件的实际键值决定)
                 L("[" + job.ZoneName + "] 扫描并修改配置");
-                var report = PatchEngineConfig(job, job.BaseDir, portMap, baseLoginPort, L, (d, t, m) => P(d, t, m));
+                var report = PatchEngineConfig(job, job.BaseDir, portMap, baseLoginPort + job.ZoneIndex * job.PortBlockStep, L, (d, t, m) => P(d, t, m));
                 L(string.Format("[{0}] 已扫描 {1} 个文本配置，修改 {2} 个；路径涉及 {3} 个文件，端口涉及 {4} 个文件，区名/IP 涉及 {5} 个文件",
                     job.ZoneName, report.Scanned, report.Modified, report.PathChanges, report.PortChanges, report.OtherChanges));
                 if (report.Modified == 0) L("[" + job.ZoneName + "] 警告：未找到可修改配置。请确认模板配置不是加密/二进制格式，并查看 Backup_开区配置 与日志。");
@@ -301,8 +301,8 @@ namespace ShortcutToolkit.Services
             try { dir = Path.GetFullPath(targetDir.Trim()); }
             catch (Exception ex) { return Fail("目录路径无效：" + ex.Message); }
             if (!Directory.Exists(dir)) return Fail("目录不存在，已拒绝执行：" + dir);
-            // The trailing backslash stops D:\Zone1 from matching executables under D:\Zone10.
-            string prefix = dir.TrimEnd('\\', '/') + "\\";
+            // The trailing separator stops D:\Zone1 from matching executables under D:\Zone10.
+            string prefix = dir.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             int stopped = 0;
             foreach (var p in Process.GetProcesses())
             {
@@ -706,12 +706,12 @@ namespace ShortcutToolkit.Services
             // ${1} keeps the key and separator. "$" in the zone name is doubled so it is not read
             // as a substitution.
             var replacement = "${1}" + zoneName.Replace("$", "$$");
-            text = Regex.Replace(text, @"((" + namePattern + @")\s*[=:]\s*).+", replacement, RegexOptions.IgnoreCase);
-            text = Regex.Replace(text, @"(服务器名称\s*[=:：]\s*).+", replacement, RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"((" + namePattern + @")\s*[=:]\s*)[^\r\n]+", replacement, RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"(服务器名称\s*[=:：]\s*)[^\r\n]+", replacement, RegexOptions.IgnoreCase);
             // HGE / Blue / Legend 系列
-            text = Regex.Replace(text, @"(?i)(server\.(?:title|name|caption)\s*[=:]\s*).+", replacement);
-            text = Regex.Replace(text, @"(?i)(HGEServerName\s*[=:]\s*).+", replacement);
-            text = Regex.Replace(text, @"(?i)((?:Blue|Legend)(?:Server)?Name\s*[=:]\s*).+", replacement);
+            text = Regex.Replace(text, @"(?i)(server\.(?:title|name|caption)\s*[=:]\s*)[^\r\n]+", replacement);
+            text = Regex.Replace(text, @"(?i)(HGEServerName\s*[=:]\s*)[^\r\n]+", replacement);
+            text = Regex.Replace(text, @"(?i)((?:Blue|Legend)(?:Server)?Name\s*[=:]\s*)[^\r\n]+", replacement);
             return text;
         }
 

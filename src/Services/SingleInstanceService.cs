@@ -6,7 +6,7 @@ namespace ShortcutToolkit.Services
 {
     /// <summary>
     /// One running copy per machine: AppPaths.LockFile holds the PID of the running copy. A file
-    /// whose process is gone is stale and taken over.
+    /// whose process is gone, or is another program, is stale and taken over.
     /// </summary>
     public static class SingleInstanceService
     {
@@ -38,7 +38,11 @@ namespace ShortcutToolkit.Services
 
         private static bool IsRunning(int pid)
         {
-            try { return !Process.GetProcessById(pid).HasExited; }
+            try
+            {
+                var p = Process.GetProcessById(pid);
+                return !p.HasExited && p.ProcessName == Process.GetCurrentProcess().ProcessName;
+            }
             catch (ArgumentException) { return false; }
             catch (InvalidOperationException) { return false; }
         }

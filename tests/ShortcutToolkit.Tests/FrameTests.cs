@@ -11,11 +11,18 @@ namespace ShortcutToolkit.Tests
     public class FrameTests
     {
         [Fact]
-        public void SingleInstance_LivePidBlocks_StalePidIsTakenOver()
+        public void SingleInstance_LiveCopyBlocks_OtherProgramOrStalePidIsTakenOver()
         {
-            TestEnv.UseTempDataDir();
-            using (var live = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
+            string dir = TestEnv.UseTempDataDir();
+            // a running copy: a process under this program's name
+            string copy = Path.Combine(dir, Process.GetCurrentProcess().ProcessName);
+            File.Copy("/bin/sleep", copy);
+            using (var other = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
+            using (var live = Process.Start(new ProcessStartInfo(copy, "30") { UseShellExecute = false }))
             {
+                File.WriteAllText(AppPaths.LockFile, other.Id.ToString());
+                Assert.True(SingleInstanceService.TryAcquire());
+                other.Kill();
                 File.WriteAllText(AppPaths.LockFile, live.Id.ToString());
                 Assert.False(SingleInstanceService.TryAcquire());
                 live.Kill();

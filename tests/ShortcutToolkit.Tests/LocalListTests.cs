@@ -135,7 +135,7 @@ namespace ShortcutToolkit.Tests
         public void ParseServerInfo_ReadsLabelledLines_BothColons_SecondIpIsHost2()
         {
             var r = ((string, string, int?, string, string, string, string))Call(typeof(ServerForm), "ParseServerInfo",
-                "您的服务器已开通\r\nIP地址：1.2.3.4\r\n备用IP: 5.6.7.8\r\n远程端口：33890（默认）\r\n用户名: administrator\r\n密码：Pa:ss\r\n机房：香港\r\n备注：一服");
+                "您的服务器已开通\r\nIP地址：1.2.3.4\r\nDescription: web server\r\n备用IP: 5.6.7.8\r\n远程端口：33890（默认）\r\n用户名: administrator\r\n密码：Pa:ss\r\n机房：香港\r\n备注：一服");
             Assert.Equal(("1.2.3.4", "5.6.7.8", (int?)33890, "administrator", "Pa:ss", "香港", "一服"), r);
             var partial = ((string, string, int?, string, string, string, string))Call(typeof(ServerForm), "ParseServerInfo", "主机：9.9.9.9\n账号：root");
             Assert.Equal(("9.9.9.9", null, null, "root", null, null, null), partial);

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -25,6 +27,13 @@ namespace ShortcutToolkit.Tests
             File.WriteAllBytes(Path.Combine(tpl, "Mir200", "!Setup.txt"), Gbk.GetBytes("[Server]\r\nServerName=模板区\r\nDBPort=6000\r\nGatePort=5000\r\nGOMDBFolder=GOMDB\r\n"));
             File.WriteAllText(Path.Combine(tpl, "LoginGate", "LoginGate.ini"), "[LoginGate]\r\nServerAddr=127.0.0.1\r\nServerPort=5500\r\nGatePort=7000\r\n");
             File.WriteAllText(Path.Combine(tpl, "Mir200", "Log", "run.txt"), "GatePort=7000\r\n");
+            Directory.CreateDirectory(Path.Combine(tpl, "LoginSrv"));
+            File.WriteAllText(Path.Combine(tpl, "LoginSrv", "Logsrv.ini"), "[Setup]\r\nLoginPort=7000\r\n");
+            // the controller stand-in, built from stubs/zone/GameCenter.c
+            var repo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(repo.FullName, "stubs", "zone"))) repo = repo.Parent;
+            using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-o \"" + Path.Combine(tpl, "GameCenter.exe") + "\" \""
+                + Path.Combine(repo.FullName, "stubs", "zone", "GameCenter.c") + "\"") { UseShellExecute = false })) gcc.WaitForExit();
             return tpl;
         }
 
@@ -52,7 +61,8 @@ namespace ShortcutToolkit.Tests
             Assert.Contains("ServerPort=5610", gate);
             Assert.Contains("ServerAddr=192.0.2.10", gate);
             string setup = Gbk.GetString(File.ReadAllBytes(Path.Combine(outDir, "mir2", "Mir200", "!Setup.txt")));
-            Assert.Contains("ServerName=新区2", setup);
+            Assert.Contains("ServerName=新区2\r\nDBPort", setup);
+            Assert.Contains("LoginPort=7110", File.ReadAllText(Path.Combine(outDir, "mir2", "LoginSrv", "Logsrv.ini")));
             Assert.Contains("DBPort=6110", setup);
             Assert.Contains("GatePort=5110", setup);
             Assert.Contains("GatePort=7100", File.ReadAllText(Path.Combine(outDir, "mir1", "LoginGate", "LoginGate.ini")));
@@ -66,6 +76,17 @@ namespace ShortcutToolkit.Tests
             Assert.True(KaiquService.RunBatch(Jobs().Take(2).ToList(), tpl, 7100, 10, true).Ok);
             Assert.False(File.Exists(Path.Combine(outDir, "mir1", "marker.txt")));
             Assert.Equal(new[] { "mir1", "mir2" }, Directory.GetDirectories(outDir).Select(Path.GetFileName).OrderBy(n => n).ToArray());
+
+            // 启动 then 停止: each zone's controller is stopped, a sibling mir10's is not
+            Directory.CreateDirectory(Path.Combine(outDir, "mir10"));
+            File.Copy(Path.Combine(tpl, "GameCenter.exe"), Path.Combine(outDir, "mir10", "GameCenter.exe"));
+            var dirs = new[] { "mir1", "mir2", "mir10" }.Select(d => Path.Combine(outDir, d)).ToList();
+            Assert.True(KaiquService.StartBatch(dirs).Ok);
+            log.Clear();
+            Assert.Equal("已停止 1 个进程", KaiquService.StopZone(dirs[0], log.Add).Message);
+            Assert.Equal("已停止: GameCenter - " + Path.Combine(dirs[0], "GameCenter.exe"), log.Single());
+            Assert.Equal("已停止 1 个进程", KaiquService.StopZone(dirs[1]).Message);
+            Assert.Equal("已停止 1 个进程", KaiquService.StopZone(dirs[2]).Message);
         }
 
         private static string Detect(string root, string name, params string[] files)
