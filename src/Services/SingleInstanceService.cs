@@ -41,7 +41,9 @@ namespace ShortcutToolkit.Services
             try
             {
                 var p = Process.GetProcessById(pid);
-                return !p.HasExited && p.ProcessName == Process.GetCurrentProcess().ProcessName;
+                var me = Process.GetCurrentProcess();
+                // Under Mono another copy is named after the runtime (mono-sgen), this one after its assembly.
+                return !p.HasExited && (p.ProcessName == me.ProcessName || p.ProcessName == Path.GetFileNameWithoutExtension(me.MainModule.FileName));
             }
             catch (ArgumentException) { return false; }
             catch (InvalidOperationException) { return false; }

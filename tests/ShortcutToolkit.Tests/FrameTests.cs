@@ -14,8 +14,8 @@ namespace ShortcutToolkit.Tests
         public void SingleInstance_LiveCopyBlocks_OtherProgramOrStalePidIsTakenOver()
         {
             string dir = TestEnv.UseTempDataDir();
-            // a running copy: a process under this program's name
-            string copy = Path.Combine(dir, Process.GetCurrentProcess().ProcessName);
+            // a running copy under Mono: a process named after the runtime
+            string copy = Path.Combine(dir, Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName));
             File.Copy("/bin/sleep", copy);
             using (var other = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
             using (var live = Process.Start(new ProcessStartInfo(copy, "30") { UseShellExecute = false }))
