@@ -110,7 +110,7 @@ namespace ShortcutToolkit.Forms
 
         /// <summary>
         /// The login password, asked with ServerUnlockDialog when the form resumed a saved login and kept once the
-        /// platform accepts it; a refused one is asked again at the next cloud operation.
+        /// platform accepts it; an empty, cancelled or refused prompt is asked again at the next cloud operation.
         /// </summary>
         private string GetCloudPassword()
         {
@@ -121,13 +121,14 @@ namespace ShortcutToolkit.Forms
                 if (ServerUnlockDialog.Prompt(this, "云端密码", "请输入云账号 " + _cloudAuth.Config.Email + " 的登录密码，用于解密云端数据。", out pwd) && !string.IsNullOrEmpty(pwd))
                 {
                     var r = _cloudAuth.Login(_cloudAuth.Config.Email, pwd);
-                    if (r.Ok) _cloudPassword = pwd;
-                    else
+                    if (r.Ok)
                     {
-                        _cloudPasswordAsked = false;
-                        MessageBox.Show(this, "云端密码未通过验证：" + r.Err, "云端密码", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        _cloudPassword = pwd;
+                        _cloudSync?.StartAutoSync();
                     }
+                    else MessageBox.Show(this, "云端密码未通过验证：" + r.Err, "云端密码", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
+                _cloudPasswordAsked = false;
             }
             return _cloudPassword;
         }
@@ -207,7 +208,7 @@ namespace ShortcutToolkit.Forms
             string pwd = GetCloudPassword();
             if (string.IsNullOrEmpty(pwd))
             {
-                UpdateCloudStatus("未输入云端密码，无法解密云端数据；请退出登录后重新登录。");
+                UpdateCloudStatus("未输入云端密码，无法解密云端数据；下次云端操作时将再次询问。");
                 return;
             }
             _cloudOperationBusy = true;

@@ -163,7 +163,7 @@ namespace ShortcutToolkit.Forms
             var targets = list.Select(s => new { s.Id, s.Remark, Host = SelectHost(s), Port = s.Port ?? DefaultPort(s.Proto) }).ToList();
             _statusLabel.Text = "正在检测 " + targets.Count + " 台服务器的连通…";
             var results = await Task.WhenAll(targets.Select(t => Task.Run(() => CheckOnlineAsync(t.Host, t.Port, usePing))));
-            if (IsDisposed) return;
+            if (IsDisposed || !_unlocked) return;
             var offline = new List<string>();
             for (int i = 0; i < targets.Count; i++)
             {
