@@ -32,7 +32,7 @@ namespace ShortcutToolkit.Forms
             target.Host = SelectHost(s);
             try
             {
-                if (s.Proto == "rdp") RemoteService.LaunchRdp(target, "全屏");
+                if ((s.Proto ?? "rdp") == "rdp") RemoteService.LaunchRdp(target, "全屏");
                 else if (s.Proto == "ftp") RemoteService.LaunchFtp(target);
                 else if (s.Proto == "sftp") RemoteService.LaunchSftp(target);
                 else RemoteService.LaunchSsh(target);

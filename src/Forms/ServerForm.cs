@@ -161,8 +161,7 @@ namespace ShortcutToolkit.Forms
             _cloudList.Items.Clear();
             foreach (var s in _cloudServers)
             {
-                // A null protocol is shown as rdp. ConnectCloudSelected handles any protocol that
-                // is not rdp, ftp or sftp as SSH.
+                // A null protocol is shown as rdp, and ConnectCloudSelected connects it as rdp.
                 var item = new ListViewItem(s.Proto ?? "rdp");
                 item.SubItems.Add(s.Host ?? "");
                 item.SubItems.Add(s.PortStr);
@@ -238,7 +237,7 @@ namespace ShortcutToolkit.Forms
             if (s == null) return;
             try
             {
-                if (s.Proto == "rdp") RemoteService.LaunchRdp(s, "全屏");
+                if ((s.Proto ?? "rdp") == "rdp") RemoteService.LaunchRdp(s, "全屏");
                 else if (s.Proto == "ftp") RemoteService.LaunchFtp(s);
                 else if (s.Proto == "sftp") RemoteService.LaunchSftp(s);
                 else RemoteService.LaunchSsh(s);
@@ -467,29 +466,35 @@ namespace ShortcutToolkit.Forms
             // through BeginInvoke.
             Task.Run(() =>
             {
-                var result = sync.UploadSingleServer(copy, pwd, email, expectedVersion);
+                (bool Ok, string Err) result;
+                try { result = sync.UploadSingleServer(copy, pwd, email, expectedVersion); }
+                catch (Exception ex) { result = (false, ex.Message); }
                 bool ok = result.Item1;
                 string err = result.Item2;
-                // Marshals back to the UI thread. The IsDisposed check covers the form being
-                // closed while the upload was running.
-                BeginInvoke(new System.Action(delegate
+                // Marshals back to the UI thread. BeginInvoke throws once the form is disposed; the
+                // IsDisposed check covers the form being closed after the result was queued.
+                try
                 {
-                    if (IsDisposed) return;
-                    if (ok)
+                    BeginInvoke(new System.Action(delegate
                     {
-                        // On success the view adopts the sync object's list rather than patching
-                        // the local copy.
-                        _cloudServers = sync.CloudServers;
-                        RefreshCloudList();
-                        _statusLabel.Text = "已上传到云端: " + host;
-                        MessageBox.Show(this, "已成功上传到云端。", "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    }
-                    else
-                    {
-                        _statusLabel.Text = "上传失败";
-                        MessageBox.Show(this, "上传失败：" + err, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    }
-                }));
+                        if (IsDisposed) return;
+                        if (ok)
+                        {
+                            // On success the view adopts the sync object's list rather than patching
+                            // the local copy.
+                            _cloudServers = sync.CloudServers;
+                            RefreshCloudList();
+                            _statusLabel.Text = "已上传到云端: " + host;
+                            MessageBox.Show(this, "已成功上传到云端。", "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        }
+                        else
+                        {
+                            _statusLabel.Text = "上传失败";
+                            MessageBox.Show(this, "上传失败：" + err, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        }
+                    }));
+                }
+                catch (InvalidOperationException) { }
             });
         }
 

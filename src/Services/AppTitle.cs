@@ -95,8 +95,8 @@ namespace ShortcutToolkit.Services
                     }
                 }
                 catch { }
-                _version = v;
                 _website = w;
+                _version = v;
             }
         }
     }

@@ -131,10 +131,10 @@ namespace ShortcutToolkit.Services {
                         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _auth.GetToken());
                         req.Headers.Add("X-Device-Name", Environment.MachineName);
                         req.Headers.Add("X-OS-Info", Environment.OSVersion.ToString());
-                        var response = http.SendAsync(req).Result;
+                        var response = http.SendAsync(req).GetAwaiter().GetResult();
                         probe.Alive = true;
                         probe.HttpStatus = (int)response.StatusCode;
-                        string body = response.Content.ReadAsStringAsync().Result;
+                        string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                         if (!response.IsSuccessStatusCode) {
                             CloudNetLog.Write("RESP", string.Format("GET {0} → HTTP {1} 响应: {2}", url, probe.HttpStatus, CloudNetLog.Truncate(body)));
                             probe.BusinessCode = ExtractErrorCode(body);
@@ -366,7 +366,7 @@ namespace ShortcutToolkit.Services {
             string json = JsonConvert.SerializeObject(servers, Formatting.None);
             string encrypted = EncryptData(json, password);
             var serverInfo = new List<object>();
-            foreach (var s in servers) serverInfo.Add(new { id = s.Id, name = string.IsNullOrEmpty(s.Name) ? s.Host : s.Name, host = s.Host, host2 = s.Host2, port = s.Port, username = s.Username, password = s.Password, protocol = string.IsNullOrEmpty(s.Proto) ? "rdp" : s.Proto, serverroom = s.ServerRoom, expire = s.ExpireDate, remark = s.Remark });
+            foreach (var s in servers) serverInfo.Add(new { id = s.Id, name = string.IsNullOrEmpty(s.Name) ? s.Host : s.Name, host = s.Host, host2 = s.Host2, port = s.Port, protocol = string.IsNullOrEmpty(s.Proto) ? "rdp" : s.Proto, serverroom = s.ServerRoom, expire = s.ExpireDate, remark = s.Remark });
             var payload = new ServerPushRequest {
                 encrypted_data = encrypted, data_version = CloudDataVersion, server_count = servers.Count,
                 device_info = JsonConvert.SerializeObject(new { device_name = Environment.MachineName, os_info = Environment.OSVersion.ToString(), ip_address = Environment.UserName, sync_time = DateTime.Now.ToString("o") })
@@ -383,9 +383,9 @@ namespace ShortcutToolkit.Services {
                         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _auth.GetToken());
                         req.Headers.Add("X-Device-Name", Environment.MachineName);
                         req.Headers.Add("X-OS-Info", Environment.OSVersion.ToString());
-                        var response = http.SendAsync(req).Result;
+                        var response = http.SendAsync(req).GetAwaiter().GetResult();
                         probe.Alive = true; probe.HttpStatus = (int)response.StatusCode;
-                        string body = response.Content.ReadAsStringAsync().Result;
+                        string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                         CloudNetLog.Write("RESP", string.Format("POST {0} → HTTP {1} 响应: {2}", url, probe.HttpStatus, CloudNetLog.Truncate(body)));
                         if (!response.IsSuccessStatusCode) {
                             probe.BusinessCode = ExtractErrorCode(body);

@@ -604,7 +604,7 @@ namespace ShortcutToolkit.Services
         private static readonly string[] SubDirKeys = { "EnvirPath", "ScriptDir", "ScriptPath", "LogPath", "LogDir", "ConfigPath", "UpdateDir", "ClientPath", "BackupPath", "脚本目录" };
 
         // 匹配简单 key=value（不吃跨行/注释行，避免把 "setup" 这类自由文本也当成值改写）
-        private static readonly Regex IniKeyLine = new Regex(@"(?im)^(\s*)([A-Za-z_\u4e00-\u9fa5][\w\.]*)(\s*[=:]\s*)([^\r\n]*)$");
+        private static readonly Regex IniKeyLine = new Regex(@"(?im)^(\s*)([A-Za-z_\u4e00-\u9fa5][\w\.]*)([ \t]*[=:][ \t]*)([^\r\n]*)");
 
         private static string ApplyServerPathKeys(string text, string tgtNorm)
         {
@@ -706,12 +706,12 @@ namespace ShortcutToolkit.Services
             // ${1} keeps the key and separator. "$" in the zone name is doubled so it is not read
             // as a substitution.
             var replacement = "${1}" + zoneName.Replace("$", "$$");
-            text = Regex.Replace(text, @"((" + namePattern + @")\s*[=:]\s*)[^\r\n]+", replacement, RegexOptions.IgnoreCase);
-            text = Regex.Replace(text, @"(服务器名称\s*[=:：]\s*)[^\r\n]+", replacement, RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"(?m)^([ \t]*(" + namePattern + @")[ \t]*[=:][ \t]*)[^\r\n]+", replacement, RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"(?m)^([ \t]*服务器名称[ \t]*[=:：][ \t]*)[^\r\n]+", replacement, RegexOptions.IgnoreCase);
             // HGE / Blue / Legend 系列
-            text = Regex.Replace(text, @"(?i)(server\.(?:title|name|caption)\s*[=:]\s*)[^\r\n]+", replacement);
-            text = Regex.Replace(text, @"(?i)(HGEServerName\s*[=:]\s*)[^\r\n]+", replacement);
-            text = Regex.Replace(text, @"(?i)((?:Blue|Legend)(?:Server)?Name\s*[=:]\s*)[^\r\n]+", replacement);
+            text = Regex.Replace(text, @"(?im)^([ \t]*server\.(?:title|name|caption)[ \t]*[=:][ \t]*)[^\r\n]+", replacement);
+            text = Regex.Replace(text, @"(?im)^([ \t]*HGEServerName[ \t]*[=:][ \t]*)[^\r\n]+", replacement);
+            text = Regex.Replace(text, @"(?im)^([ \t]*(?:Blue|Legend)(?:Server)?Name[ \t]*[=:][ \t]*)[^\r\n]+", replacement);
             return text;
         }
 

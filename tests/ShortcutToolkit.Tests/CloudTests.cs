@@ -107,6 +107,9 @@ namespace ShortcutToolkit.Tests
 
             a.Sync.LoadLocalCloudCopy("wrong-password");
             Assert.Empty(a.Sync.CloudServers);
+            // after a pull, a wrong password falls back to the platform's plain rows: hosts without login data
+            Assert.True(a.Sync.RefreshCloud("wrong-password").Ok);
+            Assert.Equal(new[] { "server-a.example:", "server-b.example:" }, a.Sync.CloudServers.Select(s => s.Host + ":" + s.Username + s.Password));
             a.Sync.LoadLocalCloudCopy(Password);
             Assert.Equal(new[] { "server-a.example", "server-b.example" }, a.Sync.CloudServers.Select(s => s.Host));
         }

@@ -24,7 +24,7 @@ namespace ShortcutToolkit.Tests
             string tpl = Path.Combine(root, "tpl");
             Directory.CreateDirectory(Path.Combine(tpl, "Mir200", "Log"));
             Directory.CreateDirectory(Path.Combine(tpl, "LoginGate"));
-            File.WriteAllBytes(Path.Combine(tpl, "Mir200", "!Setup.txt"), Gbk.GetBytes("[Server]\r\nServerName=模板区\r\nDBPort=6000\r\nGatePort=5000\r\nGOMDBFolder=GOMDB\r\n"));
+            File.WriteAllBytes(Path.Combine(tpl, "Mir200", "!Setup.txt"), Gbk.GetBytes("[Server]\r\nServerName=模板区\r\nDBPort=6000\r\nGatePort=5000\r\nGOMDBFolder=GOMDB\r\nShowTitle=1\r\nServerTitle=\r\nGameDir=E:\\Old\\Mir\r\n"));
             File.WriteAllText(Path.Combine(tpl, "LoginGate", "LoginGate.ini"), "[LoginGate]\r\nServerAddr=127.0.0.1\r\nServerPort=5500\r\nGatePort=7000\r\n");
             File.WriteAllText(Path.Combine(tpl, "Mir200", "Log", "run.txt"), "GatePort=7000\r\n");
             Directory.CreateDirectory(Path.Combine(tpl, "LoginSrv"));
@@ -65,6 +65,8 @@ namespace ShortcutToolkit.Tests
             Assert.Contains("LoginPort=7110", File.ReadAllText(Path.Combine(outDir, "mir2", "LoginSrv", "Logsrv.ini")));
             Assert.Contains("DBPort=6110", setup);
             Assert.Contains("GatePort=5110", setup);
+            // only whole name keys take the zone name; a CRLF root path key points at the zone
+            Assert.Contains("ShowTitle=1\r\nServerTitle=\r\nGameDir=" + Path.Combine(outDir, "mir2") + "\\\r\n", setup);
             Assert.Contains("GatePort=7100", File.ReadAllText(Path.Combine(outDir, "mir1", "LoginGate", "LoginGate.ini")));
             Assert.Equal("GatePort=7000\r\n", File.ReadAllText(Path.Combine(outDir, "mir1", "Mir200", "Log", "run.txt")));
             string bak = Directory.GetFiles(Path.Combine(outDir, "mir2", KaiquService.BackupDirName), "!Setup.txt.bak", SearchOption.AllDirectories).Single();
