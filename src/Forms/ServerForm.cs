@@ -16,22 +16,22 @@ namespace ShortcutToolkit.Forms
     /// <summary>服务器工具：本地 / 云端双 Tab + 云端同步、检测、批量导入导出。</summary>
     public partial class ServerForm : ToolFormBase
     {
-        private System.Collections.Generic.List<ShortcutToolkit.Models.ServerEntry> _cloudServers = new List<ServerEntry>();
-        private readonly System.Collections.Generic.List<ShortcutToolkit.Models.ServerEntry> _servers = new List<ServerEntry>();
-        private readonly System.Collections.Generic.Dictionary<string, string> _status = new Dictionary<string, string>();
-        private readonly System.Collections.Generic.Dictionary<string, int> _latency = new Dictionary<string, int>();
+        private List<ServerEntry> _cloudServers = new List<ServerEntry>();
+        private readonly List<ServerEntry> _servers = new List<ServerEntry>();
+        private readonly Dictionary<string, string> _status = new Dictionary<string, string>();
+        private readonly Dictionary<string, int> _latency = new Dictionary<string, int>();
         /// <summary>
         /// Automatic reachability check period in milliseconds: 300000 ms is 5 minutes.
         /// </summary>
-        private readonly System.Windows.Forms.Timer _onlineTimer = new System.Windows.Forms.Timer { Interval = 300000 };
+        private readonly Timer _onlineTimer = new Timer { Interval = 300000 };
         private string _protoFilter = "rdp";
         private int _sortColumn = -1;
         private bool _sortAscending = true;
         private bool _doubleClickConnect = true;
         private string _cloudSyncMode = "manual";
-        private System.Windows.Forms.ToolTip _tooltip = new ToolTip { AutoPopDelay = 5000, InitialDelay = 500 };
+        private ToolTip _tooltip = new ToolTip { AutoPopDelay = 5000, InitialDelay = 500 };
         private bool _unlocked = true;
-        private readonly System.Collections.Generic.Dictionary<string, int> _pingLatency = new Dictionary<string, int>();
+        private readonly Dictionary<string, int> _pingLatency = new Dictionary<string, int>();
         private bool _notifyDiskAuto = true;
         private bool _notifyNetAuto = true;
         private string _fallbackAdsText = "示例集市，平台开放商家与技术开发者入驻，发布资源、承接定制订单，标准化担保交易体系，保障买卖双方权益   点击打开 访问：www.market-hub.example";
@@ -48,9 +48,9 @@ namespace ShortcutToolkit.Forms
         private ServerEntry CloudSel => _cloudList.SelectedItems.Count > 0 ? _cloudList.SelectedItems[0].Tag as ServerEntry : null;
 
         public ServerForm()
-            : base(AppTitle.Header("服务器工具"), new System.Drawing.Size(730, 630))
+            : base(AppTitle.Header("服务器工具"), new Size(730, 630))
         {
-            MinimumSize = new System.Drawing.Size(670, 550);
+            MinimumSize = new Size(670, 550);
             KeyPreview = true;
             var settings = SettingsService.Load();
             _notifyOfflineAuto = settings.NotifyOfflineOnAutoCheck;
@@ -475,7 +475,7 @@ namespace ShortcutToolkit.Forms
                 // IsDisposed check covers the form being closed after the result was queued.
                 try
                 {
-                    BeginInvoke(new System.Action(delegate
+                    BeginInvoke(new Action(delegate
                     {
                         if (IsDisposed) return;
                         if (ok)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ShortcutToolkit.Models;
@@ -61,9 +62,9 @@ namespace ShortcutToolkit.Services
             return new List<AdItem>();
         }
 
-        public System.Threading.Tasks.Task<List<AdItem>> FetchBannerAdsAsync()
+        public Task<List<AdItem>> FetchBannerAdsAsync()
         {
-            return System.Threading.Tasks.Task.Run(() => FetchBannerAds());
+            return Task.Run(() => FetchBannerAds());
         }
 
         /// <summary>
@@ -98,9 +99,9 @@ namespace ShortcutToolkit.Services
             return null;
         }
 
-        public System.Threading.Tasks.Task<AdsDefaults> FetchDefaultsAsync()
+        public Task<AdsDefaults> FetchDefaultsAsync()
         {
-            return System.Threading.Tasks.Task.Run(() => FetchDefaults());
+            return Task.Run(() => FetchDefaults());
         }
 
         public void ApplyTimeout(int seconds)

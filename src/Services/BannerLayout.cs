@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 
 namespace ShortcutToolkit.Services
 {
@@ -54,11 +55,11 @@ namespace ShortcutToolkit.Services
             // Ranking compares native width with logical width. Width 750 at 120 dpi is 600
             // logical, so among passing presets 728 (off 128) precedes 468 (off 132), then 800 and
             // 300.
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(AllPresets, p =>
+            return AllPresets.Where(p =>
             {
                 var fit = Fit(NativeSize(p), width, height);
                 return fit.Width >= 120.0 * factor && fit.Height >= 24.0 * factor;
-            }), p => Math.Abs(NativeSize(p).Width - logicalWidth)), p => NativeSize(p).Width));
+            }).OrderBy(p => Math.Abs(NativeSize(p).Width - logicalWidth)).ThenBy(p => NativeSize(p).Width).ToArray();
         }
     }
     /// <summary>

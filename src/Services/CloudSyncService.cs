@@ -21,7 +21,7 @@ namespace ShortcutToolkit.Services {
         private readonly List<string> _apiUrls;
         private readonly int _timeout;
         private readonly Timer _syncTimer;
-        private readonly System.Func<HttpClient> _httpFactory;
+        private readonly Func<HttpClient> _httpFactory;
         private string _syncPassword;
         private JArray _lastServerInfo;
         private bool _serverInfoFallback;
@@ -47,7 +47,7 @@ namespace ShortcutToolkit.Services {
 
         private readonly object _syncGate = new object();
 
-        public CloudSyncService(CloudAuthService auth, List<string> apiUrls, int timeoutSeconds = 10, System.Func<HttpClient> httpFactory = null) {
+        public CloudSyncService(CloudAuthService auth, List<string> apiUrls, int timeoutSeconds = 10, Func<HttpClient> httpFactory = null) {
             _auth = auth;
             _apiUrls = apiUrls ?? new List<string>();
             _timeout = timeoutSeconds;
@@ -167,7 +167,7 @@ namespace ShortcutToolkit.Services {
                             SaveLocalCloudCopy(data.encrypted_data);
                             if (!silent) StatusChanged?.Invoke($"同步完成: {data.server_count} 台服务器");
                         } else {
-                            System.IO.File.Delete(GetCloudCachePath());
+                            File.Delete(GetCloudCachePath());
                         }
                         LastSyncAt = DateTime.Now;
                         _auth.Config.LastSyncAt = LastSyncAt?.ToString("yyyy-MM-dd HH:mm:ss");
@@ -455,7 +455,7 @@ namespace ShortcutToolkit.Services {
         }
 
         /// <summary>把 .NET 的 HttpRequestException 翻译成人能看懂的网络层原因（DNS / 端口 / 更具体的 socket 错误）。</summary>
-        private static string DescribeNetworkError(System.Net.Http.HttpRequestException ex) {
+        private static string DescribeNetworkError(HttpRequestException ex) {
             var socketEx = ex.InnerException as System.Net.Sockets.SocketException;
             if (socketEx != null) {
                 switch (socketEx.SocketErrorCode) {
