@@ -218,7 +218,7 @@ namespace ShortcutToolkit.Forms
             {
                 var r = await Task.Run(() => sync.InitializeSync(pwd));
                 // A message the sync raised meanwhile (such as a fallback to the plain rows) stays shown.
-                UpdateCloudStatus(!r.Item1 ? r.Item2 : _cloudMessage == connecting ? "已连接云端" : null);
+                UpdateCloudStatus(!r.Ok ? r.Err : _cloudMessage == connecting ? "已连接云端" : null);
             }
             catch (Exception ex) { UpdateCloudStatus(ex.Message); }
             finally { _cloudOperationBusy = false; }
@@ -295,8 +295,8 @@ namespace ShortcutToolkit.Forms
                     var saved = sync.SaveSnapshot(snap.Servers, snap.Version, newPwd, email);
                     return saved.Ok ? sync.RefreshCloud(newPwd) : saved;
                 });
-                UpdateCloudStatus(r.Item1 ? "密码已修改，云端数据已用新密码重新加密" : r.Item2);
-                if (!r.Item1) MessageBox.Show(this, "密码已修改，但云端数据未能重新加密：" + r.Item2, "修改云账号密码", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                UpdateCloudStatus(r.Ok ? "密码已修改，云端数据已用新密码重新加密" : r.Err);
+                if (!r.Ok) MessageBox.Show(this, "密码已修改，但云端数据未能重新加密：" + r.Err, "修改云账号密码", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "修改云账号密码"); }
             finally { _cloudOperationBusy = false; }

@@ -315,10 +315,9 @@ namespace ShortcutToolkit.Forms
             _cloudOperationBusy = true;
             try
             {
-                // The network call runs off the UI thread. Item1 is success and Item2 is the
-                // message shown on failure.
+                // The network call runs off the UI thread. Err is the message shown on failure.
                 var r = await Task.Run(() => _cloudSync.RefreshCloud(pwd));
-                UpdateCloudStatus(r.Item1 ? "已刷新云端（未上传本地数据）" : r.Item2);
+                UpdateCloudStatus(r.Ok ? "已刷新云端（未上传本地数据）" : r.Err);
             }
             catch (Exception ex) { UpdateCloudStatus(ex.Message); }
             finally { _cloudOperationBusy = false; }
@@ -342,9 +341,9 @@ namespace ShortcutToolkit.Forms
                     // For download, the cloud list is refreshed first, so the counts in the
                     // confirmation and the data written locally reflect the current cloud.
                     var current = await Task.Run(() => sync.RefreshCloud(pwd));
-                    if (!current.Item1)
+                    if (!current.Ok)
                     {
-                        MessageBox.Show(this, current.Item2, "下载失败");
+                        MessageBox.Show(this, current.Err, "下载失败");
                         return;
                     }
                 }
@@ -395,8 +394,8 @@ namespace ShortcutToolkit.Forms
                     if (mode == "merge") return sync.UploadMissing(local, version, pwd, email);
                     return sync.SaveSnapshot(mode == "clear" ? new List<ServerEntry>() : local, version, pwd, email);
                 });
-                UpdateCloudStatus(result.Item1 ? "云端操作完成" : result.Item2);
-                if (!result.Item1) MessageBox.Show(this, result.Item2, "未完成");
+                UpdateCloudStatus(result.Ok ? "云端操作完成" : result.Err);
+                if (!result.Ok) MessageBox.Show(this, result.Err, "未完成");
             }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "操作失败"); }
             finally { _cloudOperationBusy = false; }
@@ -420,8 +419,8 @@ namespace ShortcutToolkit.Forms
             try
             {
                 var ok = await Task.Run(() => sync.SaveSnapshot(snapshot, version, pwd, email));
-                UpdateCloudStatus(ok.Item1 ? msg : ok.Item2);
-                if (!ok.Item1) MessageBox.Show(this, ok.Item2, "云端修改未保存");
+                UpdateCloudStatus(ok.Ok ? msg : ok.Err);
+                if (!ok.Ok) MessageBox.Show(this, ok.Err, "云端修改未保存");
             }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "云端修改未保存"); }
             finally { _cloudOperationBusy = false; }
@@ -469,8 +468,6 @@ namespace ShortcutToolkit.Forms
                 (bool Ok, string Err) result;
                 try { result = sync.UploadSingleServer(copy, pwd, email, expectedVersion); }
                 catch (Exception ex) { result = (false, ex.Message); }
-                bool ok = result.Item1;
-                string err = result.Item2;
                 // Marshals back to the UI thread. BeginInvoke throws once the form is disposed; the
                 // IsDisposed check covers the form being closed after the result was queued.
                 try
@@ -478,7 +475,7 @@ namespace ShortcutToolkit.Forms
                     BeginInvoke(new Action(delegate
                     {
                         if (IsDisposed) return;
-                        if (ok)
+                        if (result.Ok)
                         {
                             // On success the view adopts the sync object's list rather than patching
                             // the local copy.
@@ -490,7 +487,7 @@ namespace ShortcutToolkit.Forms
                         else
                         {
                             _statusLabel.Text = "上传失败";
-                            MessageBox.Show(this, "上传失败：" + err, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show(this, "上传失败：" + result.Err, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }));
                 }
@@ -508,8 +505,8 @@ namespace ShortcutToolkit.Forms
             if (!_cloudLoggedIn || _cloudAuth == null) return;
             // Requests page 1 with up to 200 records. This call runs on the UI thread.
             var r = _cloudAuth.GetAuditLog(1, 200);
-            if (!r.Item1) { MessageBox.Show(this, "查询登录历史失败：" + r.Item2, "登录历史", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-            var items = r.Item3 != null ? r.Item3.items : null;
+            if (!r.Ok) { MessageBox.Show(this, "查询登录历史失败：" + r.Err, "登录历史", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            var items = r.Page?.items;
             if (items == null || items.Count == 0) { MessageBox.Show(this, "暂无登录记录。", "登录历史", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             using (var f = new Form())
             {

@@ -80,7 +80,7 @@ namespace ShortcutToolkit.Services
             }
         }
 
-        public (bool, string, AuditLogPage) GetAuditLog(int page, int size)
+        public (bool Ok, string Err, AuditLogPage Page) GetAuditLog(int page, int size)
         {
             var r = Send(HttpMethod.Get, "/api/v1/auth/audit-log?page=" + page + "&size=" + size, null, true);
             return r.Ok ? (true, "", r.Data.ToObject<AuditLogPage>()) : (false, r.Err, null);

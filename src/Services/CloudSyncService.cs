@@ -57,7 +57,7 @@ namespace ShortcutToolkit.Services {
                 if (AutoSync && _auth.IsLoggedIn) {
                     try {
                         lock (_syncGate) {
-                            if (PullCloudServers(checkVersion: HasLocalCache(), silent: true).Item1 && !string.IsNullOrEmpty(_syncPassword))
+                            if (PullCloudServers(checkVersion: HasLocalCache(), silent: true).Ok && !string.IsNullOrEmpty(_syncPassword))
                                 LoadLocalCloudCopy(_syncPassword);
                         }
                     } catch { }
@@ -79,12 +79,10 @@ namespace ShortcutToolkit.Services {
             CloudDataVersion = _auth.Config.DataVersion;
 
             var pull = PullCloudServers(checkVersion: HasLocalCache());
-            bool ok = pull.Item1;
-            string err = pull.Item2;
-            if (ok) LoadLocalCloudCopy(password);
+            if (pull.Ok) LoadLocalCloudCopy(password);
             // 启动 5 分钟定时拉取计时器
-            if (ok) _syncTimer.Start();
-            return (ok, err);
+            if (pull.Ok) _syncTimer.Start();
+            return pull;
         }
 
         /// <summary>从云端拉取服务器列表（多端点故障切换）。

@@ -72,12 +72,12 @@ namespace ShortcutToolkit.Tests
             Assert.Equal("2024-01-01 10:00:00", sync.CloudServers[0].UpdatedAt);
 
             var log = resumed.GetAuditLog(1, 200);
-            Assert.True(log.Item1, log.Item2);
-            Assert.Contains(log.Item3.items, i => i.action == "login" && i.result == "failed" && i.fail_reason == "密码错误");
+            Assert.True(log.Ok, log.Err);
+            Assert.Contains(log.Page.items, i => i.action == "login" && i.result == "failed" && i.fail_reason == "密码错误");
 
             resumed.Logout();
             Assert.False(new CloudAuthService().IsLoggedIn);
-            Assert.False(resumed.GetAuditLog(1, 1).Item1);
+            Assert.False(resumed.GetAuditLog(1, 1).Ok);
         }
 
         [Fact]
