@@ -126,9 +126,8 @@ namespace ShortcutToolkit.Services
 
         public static Result Run(KaiquJob job, MirPortSet templatePorts = null, Action<string> log = null, Action<int, int, string> progress = null)
         {
-            string phase = job.ZoneName;
-            Action<string> L = m => log?.Invoke(m);
-            Action<int,int,string> P = (d, t, m) => progress?.Invoke(d, t, "[" + phase + "] " + m);
+            Action<string> logLine = m => log?.Invoke(m);
+            Action<int,int,string> zoneProgress = (d, t, m) => progress?.Invoke(d, t, "[" + job.ZoneName + "] " + m);
             if (Net35.IsWhite(job.BaseDir) || !Directory.Exists(job.BaseDir)) return Fail("模板目录不存在");
             if (Net35.IsWhite(job.ZoneName)) return Fail("请填写新区名称");
             if (Net35.IsWhite(job.TargetDir)) return Fail("请填写新区输出目录");
@@ -142,46 +141,42 @@ namespace ShortcutToolkit.Services
             if (Directory.Exists(job.TargetDir))
             {
                 if (!job.Overwrite) return Fail("输出目录已存在，未勾选覆盖，已保护跳过: " + job.TargetDir);
-                L("覆盖：先把原目录改名保留（复制成功后再删除）: " + job.TargetDir);
-                string err; var r = ClearDirectory(job.TargetDir, out err, L);
-                if (!r.Ok) return r;
-                // On success the out value holds the renamed folder. It is deleted only after the
+                logLine("覆盖：先把原目录改名保留（复制成功后再删除）: " + job.TargetDir);
+                // On success keptPath holds the renamed folder. It is deleted only after the
                 // copy and patch succeed, or moved back in the catch.
-                keptPath = err;
+                var r = ClearDirectory(job.TargetDir, out keptPath, logLine);
+                if (!r.Ok) return r;
             }
             try
             {
                 // 1) 预生成：从原模板整盘复制出新区目录
-                L("[" + job.ZoneName + "] 读取模板端口");
+                logLine("[" + job.ZoneName + "] 读取模板端口");
                 templatePorts = templatePorts ?? KaiquPortService.ParseTemplate(job.BaseDir);
                 // Fallback chain for the base login port. With LoginListPort 0 and GatePort 7100
                 // the base is 7100. With both 0 it is 7000.
                 int baseLoginPort = job.LoginListPort > 0 ? job.LoginListPort : (job.GatePort > 0 ? job.GatePort : 7000);
                 var portMap = KaiquPortService.BuildPortMap(templatePorts, baseLoginPort, job.ZoneIndex, job.PortBlockStep);
-                L("[" + job.ZoneName + "] 复制模板 → " + job.TargetDir);
-                int count = CopyDirectory(job.BaseDir, job.TargetDir, L, true, (d, t, m) => P(d, t, m));
-                L(string.Format("[{0}] 复制 {1} 个文件", job.ZoneName, count));
+                logLine("[" + job.ZoneName + "] 复制模板 → " + job.TargetDir);
+                int count = CopyDirectory(job.BaseDir, job.TargetDir, logLine, true, zoneProgress);
+                logLine(string.Format("[{0}] 复制 {1} 个文件", job.ZoneName, count));
                 // 2) 扫描并修改原始配置文件(路径/端口是否变更由现有文件的实际键值决定)
-                L("[" + job.ZoneName + "] 扫描并修改配置");
-                var report = PatchEngineConfig(job, job.BaseDir, portMap, baseLoginPort + job.ZoneIndex * job.PortBlockStep, L, (d, t, m) => P(d, t, m));
-                L(string.Format("[{0}] 已扫描 {1} 个文本配置，修改 {2} 个；路径涉及 {3} 个文件，端口涉及 {4} 个文件，区名/IP 涉及 {5} 个文件",
+                logLine("[" + job.ZoneName + "] 扫描并修改配置");
+                var report = PatchEngineConfig(job, job.BaseDir, portMap, baseLoginPort + job.ZoneIndex * job.PortBlockStep, logLine, zoneProgress);
+                logLine(string.Format("[{0}] 已扫描 {1} 个文本配置，修改 {2} 个；路径涉及 {3} 个文件，端口涉及 {4} 个文件，区名/IP 涉及 {5} 个文件",
                     job.ZoneName, report.Scanned, report.Modified, report.PathChanges, report.PortChanges, report.OtherChanges));
-                if (report.Modified == 0) L("[" + job.ZoneName + "] 警告：未找到可修改配置。请确认模板配置不是加密/二进制格式，并查看 Backup_开区配置 与日志。");
+                if (report.Modified == 0) logLine("[" + job.ZoneName + "] 警告：未找到可修改配置。请确认模板配置不是加密/二进制格式，并查看 Backup_开区配置 与日志。");
                 // 自检
-                var residual = report.Residual;
-                var loopback = report.Loopback;
-                if (residual > 0) L(string.Format("[{0}] 自检：{1} 个文件仍残留旧模板路径，请人工确认", job.ZoneName, residual));
-                if (loopback > 0) L(string.Format("[{0}] 自检：{1} 个文件仍含 127.0.0.1（可能为本地单机部署）", job.ZoneName, loopback));
-                int staleKeys = report.StaleKeys;
-                if (staleKeys > 0) L(string.Format("[{0}] 自检：{1} 处服务端路径键仍指向其他盘（未确认存在，故未自动改写），请人工核对", job.ZoneName, staleKeys));
+                if (report.Residual > 0) logLine(string.Format("[{0}] 自检：{1} 个文件仍残留旧模板路径，请人工确认", job.ZoneName, report.Residual));
+                if (report.Loopback > 0) logLine(string.Format("[{0}] 自检：{1} 个文件仍含 127.0.0.1（可能为本地单机部署）", job.ZoneName, report.Loopback));
+                if (report.StaleKeys > 0) logLine(string.Format("[{0}] 自检：{1} 处服务端路径键仍指向其他盘（未确认存在，故未自动改写），请人工核对", job.ZoneName, report.StaleKeys));
                 if (portMap.Count > 0 && portMap.All(kv => kv.Key == kv.Value))
-                    L("[" + job.ZoneName + "] 警告：本次端口映射为原值（新区端口与模板完全相同）。如需独立端口，请把「起始登录端口」或「端口步长」调大。");
-                FinalizeClear(keptPath, L);
+                    logLine("[" + job.ZoneName + "] 警告：本次端口映射为原值（新区端口与模板完全相同）。如需独立端口，请把「起始登录端口」或「端口步长」调大。");
+                FinalizeClear(keptPath, logLine);
                 return new Result { Ok = true, Message = string.Format("预生成成功: {0} @ {1}；修改配置 {2} 个", job.ZoneName, job.TargetDir, report.Modified) };
             }
             catch (Exception ex)
             {
-                RestoreCleared(keptPath, job.TargetDir, L);
+                RestoreCleared(keptPath, job.TargetDir, logLine);
                 return Fail(ex.Message);
             }
         }
@@ -211,7 +206,7 @@ namespace ShortcutToolkit.Services
             return new Result { Ok = ok > 0, Message = string.Format("完成 {0}/{1} 个区", ok, jobs.Count) };
         }
 
-        // 【3】清理延后：复制成功后再删除改名保留的旧目录。
+        // 清理延后：复制成功后再删除改名保留的旧目录。
         public static void FinalizeClear(string keptPath, Action<string> log = null)
         {
             if (string.IsNullOrEmpty(keptPath)) return;
@@ -219,7 +214,7 @@ namespace ShortcutToolkit.Services
             catch (Exception ex) { if (log != null) log("旧目录删除失败（可手工清理）: " + keptPath + " - " + ex.Message); }
         }
 
-        // 【3】若复制中途失败：把改名保留的旧目录放回原位，避免残缺目标目录暴露。
+        // 若复制中途失败：把改名保留的旧目录放回原位，避免残缺目标目录暴露。
         public static void RestoreCleared(string keptPath, string targetDir, Action<string> log = null)
         {
             if (string.IsNullOrEmpty(keptPath) || !Directory.Exists(keptPath)) return;
@@ -489,8 +484,7 @@ namespace ShortcutToolkit.Services
                 {
                     report.Scanned++;
                     done++;
-                    string raw; System.Text.Encoding encoding;
-                    raw = TextEncodingService.ReadAllTextWithEncoding(file, out encoding);
+                    string raw = TextEncodingService.ReadAllTextWithEncoding(file, out System.Text.Encoding encoding);
                     var original = raw;
                     var fileName = Path.GetFileName(file);
 
