@@ -332,13 +332,13 @@ namespace ShortcutToolkit.Forms
                 return;
             }
             string text = Clipboard.GetText();
-            var (rdp1, rdp2, port, user, pass, room, remark) = ParseServerInfo(text);
+            var (host1, host2, port, user, pass, room, remark) = ParseServerInfo(text);
             string proto = ActiveProtoFilter();
             var entry = new ServerEntry
             {
                 Id = "srv_" + DateTime.Now.Ticks,
                 Proto = string.IsNullOrEmpty(proto) ? "rdp" : proto,
-                Host = rdp1 ?? "", Host2 = rdp2 ?? "",
+                Host = host1 ?? "", Host2 = host2 ?? "",
                 Port = port ?? DefaultPort(string.IsNullOrEmpty(proto) ? "rdp" : proto),
                 Username = user ?? "", Password = pass ?? "",
                 ServerRoom = room ?? "", Remark = remark ?? "",

@@ -143,11 +143,11 @@ namespace ShortcutToolkit.Services {
                         if (checkVersion) {
                             var p = JsonConvert.DeserializeObject<ApiResponse<ServerCheckResponse>>(body)?.data;
                             if (p == null) { probe.Error = "云端版本响应无效"; return (false, probe.Error, true, probe); }
-                            if (p != null && (p.data_version != CloudDataVersion || !HasLocalCache())) {
+                            if (p.data_version != CloudDataVersion || !HasLocalCache()) {
                                 CloudNetLog.Write("SYNC", string.Format("GET {0} → 版本变化({1}→{2})，开始拉取最新数据", url, CloudDataVersion, p.data_version));
                                 return PullFromOnce(baseUrl, false, silent);
                             }
-                            CloudNetLog.Write("SKIP", string.Format("GET {0} → 版本一致({1})，无需同步", url, p?.data_version));
+                            CloudNetLog.Write("SKIP", string.Format("GET {0} → 版本一致({1})，无需同步", url, p.data_version));
                             return (true, "", true, probe);
                         }
                         CloudNetLog.Write("RESP", string.Format("GET {0} → HTTP {1} 响应: {2}", url, probe.HttpStatus, CloudNetLog.Truncate(body)));
@@ -395,12 +395,11 @@ namespace ShortcutToolkit.Services {
                         var data = JsonConvert.DeserializeObject<ApiResponse<ServerPushResponse>>(body)?.data;
                         // 云端必须返回比 expected 更高的确定性版本：不存在、为 0 或原值都视为失败。
                         if (data == null || data.data_version <= CloudDataVersion) return (false, "云端未返回有效保存版本，请刷新核对，勿重复覆盖。", true, probe);
-                        if (data != null) { CloudDataVersion = data.data_version; _auth.Config.DataVersion = CloudDataVersion; _auth.SaveConfig(); }
+                        CloudDataVersion = data.data_version; _auth.Config.DataVersion = CloudDataVersion; _auth.SaveConfig();
                         LastSyncAt = DateTime.Now;
                         _auth.Config.LastSyncAt = LastSyncAt?.ToString("yyyy-MM-dd HH:mm:ss");
                         _auth.SaveConfig();
-                        string encryptedAfter = EncryptData(json, password);
-                        SaveLocalCloudCopy(encryptedAfter);
+                        SaveLocalCloudCopy(EncryptData(json, password));
                         StatusChanged?.Invoke("已同步 " + servers.Count + " 台服务器到云端");
                         return (true, "", true, probe);
                     }
